@@ -1,7 +1,4 @@
 using Citrix.Diagnostics.Tracing;
-using Citrix.Diagnostics.Tracing.Collector;
-using Citrix.Diagnostics.Tracing.LowLevel;
-using Citrix.Diagnostics.Tracing.RealTime;
 using Citrix.Networking.WebSocket;
 using Citrix.Networking.WebSocket.Core;
 using Citrix.Networking.WebSocket.Datagram;
@@ -24,7 +21,6 @@ using Yove.Proxy;
 
 using SessionRecording.Messages;
 using System.Runtime.Intrinsics.Arm;
-using Citrix.Networking.Common;
 using SessionRecording.Logging;
 using System.Net.Http.Headers;
 using SessionRecordingAgent.Utils;
