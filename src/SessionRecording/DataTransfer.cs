@@ -94,13 +94,12 @@ namespace SessionRecording
 
             CookieContainer cookies = new CookieContainer();
 
-            // Port is dropped here, so a ServerUrl with a non-default port is reached on the
-            // scheme's default port via BaseAddress.
+            // The cookie is bound to scheme plus host; BaseAddress keeps the URL's own port.
             string urlBase = ServerUrl.Scheme + "://" + ServerUrl.Host;
             cookies.Add(new Uri(urlBase), new Cookie("NSC_AAAC", CWA_NSC_AAAC));
             var handler = new HttpClientHandler() { CookieContainer = cookies };
             m_sender = new HttpClient(handler);
-            m_sender.BaseAddress = new Uri(urlBase);
+            m_sender.BaseAddress = new Uri(ServerUrl.GetLeftPart(UriPartial.Authority));
 
         }
 

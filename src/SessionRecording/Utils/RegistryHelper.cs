@@ -615,8 +615,9 @@ namespace SessionRecording.Utils
                     char tmpChar = (char)(((len * j) % 91) + 1);
                     char tmpCharStr = (char)('~' - str[i]);
                     // Adding the shift back wraps past '~' by subtracting 92. For example, '^' at
-                    // position 1 of a 2-character string returns to 'a'.
-                    if (tmpCharStr > tmpChar)
+                    // position 1 of a 2-character string returns to 'a', and a result of exactly
+                    // '~' still takes this branch.
+                    if (tmpCharStr >= tmpChar)
                     {
                         str = str.Remove(i, 1).Insert(i, ((char)(str[i] + tmpChar)).ToString());
                     }
