@@ -1,0 +1,84 @@
+using System.Text;
+using SessionRecording.Messages;
+using Xunit;
+
+namespace SessionRecording.Tests
+{
+    /// <summary>
+    /// The policy query and the engine channel's uploads, through the stand-in recording server.
+    /// </summary>
+    public class UploadTests : AgentState, IClassFixture<RecordingServerFixture>
+    {
+        private static readonly byte[] FileHeader = { (byte)'C', (byte)'T', (byte)'X', (byte)'I', (byte)'C', (byte)'L', 1, 8, 0, 0, 0 };
+
+        private readonly RecordingServerFixture _server;
+
+        public UploadTests(RecordingServerFixture server)
+        {
+            _server = server;
+        }
+
+        private CitrixStore AddStore(string transferProtocol, string token = RecordingServerFixture.Token, int rolloverFileSizeInMB = 0, int rolloverTimeInHours = 0)
+        {
+            _server.WritePolicy(transferProtocol, rolloverFileSizeInMB, rolloverTimeInHours);
+            Receive(OnPremiseStoreMessage("https://store.corp.example/", _server.PolicyUrl, _server.DataUrl, token));
+            return SRAgentService.StoreHolder.TryGetStore("https://store.corp.example/");
+        }
+
+        [Fact]
+        public void PolicyIsQueriedWithTheStoreToken()
+        {
+            var store = AddStore("HTTP");
+            Assert.Equal(ReturnCode.Success, store.EndPointPolicy.returnCode);
+            Assert.Equal(new[] { "notepad.exe", "calc.exe" }, store.TargetRecordingAppList);
+
+            Receive(ExitMessage((int)C2S_ExitType.Exit));
+            var rejected = AddStore("HTTP", token: "unknown-token");
+            Assert.Equal(ReturnCode.Failure, rejected.EndPointPolicy.returnCode);
+        }
+
+        [Theory]
+        [InlineData("HTTP")]
+        [InlineData("WebSocket")]
+        public void EngineFramesLandInTheRecordingFileAtTheirOffsets(string transferProtocol)
+        {
+            var store = AddStore(transferProtocol);
+            using var engine = new FakeEngine(store);
+
+            var begin = engine.ReadCommand();
+            Assert.Equal("SRGraphics_begin", (string)begin["Cmd"]);
+            Assert.Equal("notepad.exe;calc.exe", (string)begin["ProcessList"]);
+
+            byte[] start = Encoding.ASCII.GetBytes("start-metadata");
+            byte[] login = Encoding.ASCII.GetBytes("login");
+            byte[] graphics = Encoding.ASCII.GetBytes("graphics-data-1");
+            byte[] end = Encoding.ASCII.GetBytes("end");
+            engine.SendData(0, 0, start);
+            engine.SendData(1, 0, login);
+            engine.SendData(3, 100, graphics);
+            engine.SendData(2, 200, end);
+
+            byte[] expected = FileHeader.Concat(start).Concat(login).Concat(graphics).Concat(end).ToArray();
+            Assert.Equal(expected, _server.WaitForFile(engine.Guid, expected.Length));
+            Assert.IsType<DataTransfer>(store.DataSender);
+        }
+
+        [Fact]
+        public void RemovingTheStoreStopsTheEngineAndEndsItsOpenFile()
+        {
+            var store = AddStore("HTTP");
+            using var engine = new FakeEngine(store);
+            engine.ReadCommand();
+            byte[] start = Encoding.ASCII.GetBytes("start");
+            engine.SendData(0, 0, start);
+            Assert.Equal(FileHeader.Length + start.Length, _server.WaitForFile(engine.Guid, FileHeader.Length + start.Length).Length);
+
+            Receive(ExitMessage((int)C2S_ExitType.Exit));
+
+            Assert.Equal("SRGraphics_Stop", (string)engine.ReadCommand()["Cmd"]);
+            string file = Encoding.UTF8.GetString(_server.WaitForFile(engine.Guid, FileHeader.Length + start.Length + 1));
+            Assert.Contains("<endReason>EndpointRecordEnded</endReason>", file.Substring(FileHeader.Length + start.Length));
+            Assert.Null(store.DataSender);
+        }
+    }
+}
