@@ -131,7 +131,15 @@ namespace SessionRecording
                         bytesRemaining -= oneMsgLen + 8;
                         bufferHandledOffset += oneMsgLen + 8;
 
-                        JObject jsonObject = Newtonsoft.Json.JsonConvert.DeserializeObject<JObject>(jsonData);
+                        JObject jsonObject = null;
+                        try
+                        {
+                            jsonObject = Newtonsoft.Json.JsonConvert.DeserializeObject<JObject>(jsonData);
+                        }
+                        catch (Newtonsoft.Json.JsonException ex)
+                        {
+                            TraceModuleEx<SREndPointTraceModuleInstaller>.TraceWarning($"Skipping frame that is not a JSON object: {ex.Message}");
+                        }
                         if (jsonObject == null)
                         {
                             TraceModuleEx<SREndPointTraceModuleInstaller>.TraceWarning("jsonObject is null");
