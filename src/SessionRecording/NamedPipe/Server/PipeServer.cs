@@ -17,7 +17,10 @@ namespace SessionRecording.NamedPipe.Server
 
         public event EventHandler<MessageReceivedEventArgs>? MessageReceivedEvent;
 
-        public string ServerId { get; } = Guid.NewGuid().ToString();
+        /// <summary>
+        /// The pipe name this server serves.
+        /// </summary>
+        public string ServerId => _pipeName;
 
         private readonly string _pipeName;
 
