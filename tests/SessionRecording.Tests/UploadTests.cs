@@ -80,5 +80,22 @@ namespace SessionRecording.Tests
             Assert.Contains("<endReason>EndpointRecordEnded</endReason>", file.Substring(FileHeader.Length + start.Length));
             Assert.Null(store.DataSender);
         }
+
+        [Fact]
+        public async Task ServiceStopEndsTheRecordingsOfEveryStore()
+        {
+            var store = AddStore("HTTP");
+            using var engine = new FakeEngine(store);
+            engine.ReadCommand();
+            engine.SendData(0, 0, Encoding.ASCII.GetBytes("start"));
+            _server.WaitForFile(engine.Guid, FileHeader.Length + 5);
+
+            await new SRAgentService().StopAsync(CancellationToken.None);
+
+            Assert.Equal("SRGraphics_Stop", (string)engine.ReadCommand()["Cmd"]);
+            Assert.Contains("EndpointRecordEnded", Encoding.UTF8.GetString(_server.WaitForFile(engine.Guid, FileHeader.Length + 6)));
+            // The stopped service keeps its stores; they are not ended a second time.
+            SRAgentService.StoreHolder.StoresDic.Clear();
+        }
     }
 }
