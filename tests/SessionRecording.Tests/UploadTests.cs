@@ -1,4 +1,5 @@
 using System.Text;
+using Newtonsoft.Json;
 using SessionRecording.Messages;
 using Xunit;
 
@@ -96,6 +97,42 @@ namespace SessionRecording.Tests
             Assert.Contains("EndpointRecordEnded", Encoding.UTF8.GetString(_server.WaitForFile(engine.Guid, FileHeader.Length + 6)));
             // The stopped service keeps its stores; they are not ended a second time.
             SRAgentService.StoreHolder.StoresDic.Clear();
+        }
+
+        [Fact]
+        public void CloudStoreQueriesItsEndpointAndUploadsToTheServerBaseUrl()
+        {
+            _server.WritePolicy("HTTP", 0, 0);
+            Receive(JsonConvert.SerializeObject(new
+            {
+                messageId = 0,
+                storeUrl = "https://cloud.example/",
+                payload = new { username = "bob", customerId = "cust-1", storeType = 1, srsecondaryDSAuthToken = RecordingServerFixture.Token, srCloudEndpoints = new[] { new { id = "Xenapp_Regular", url = _server.PolicyUrl } } }
+            }));
+            var store = SRAgentService.StoreHolder.TryGetStore("https://cloud.example/");
+            Assert.Equal(ReturnCode.Success, store.EndPointPolicy.returnCode);
+
+            using var engine = new FakeEngine(store);
+            engine.ReadCommand();
+            engine.SendData(0, 0, Encoding.ASCII.GetBytes("start"));
+
+            Assert.Equal(FileHeader.Length + 5, _server.WaitForFile(engine.Guid, FileHeader.Length + 5).Length);
+        }
+
+        [Fact]
+        public void UploadRejectedForAnExpiredTokenIsSentAgainWithTheFreshOne()
+        {
+            var store = AddStore("HTTP");
+            store.CWA_DSAuth_2ndToken = "expired-token";
+            using var engine = new FakeEngine(store);
+            engine.ReadCommand();
+            engine.SendData(0, 0, Encoding.ASCII.GetBytes("start"));
+            Thread.Sleep(500);
+            Assert.False(File.Exists(Path.Combine(_server.OutputFolder, engine.Guid.ToString())));
+
+            Receive(OnPremiseStoreMessage("https://store.corp.example/", _server.PolicyUrl, _server.DataUrl, RecordingServerFixture.Token));
+
+            Assert.Equal(FileHeader.Length + 5, _server.WaitForFile(engine.Guid, FileHeader.Length + 5).Length);
         }
     }
 }
