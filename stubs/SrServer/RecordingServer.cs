@@ -1,5 +1,6 @@
 // Stand-in for the recording server: serves the policy, takes HTTP and WebSocket uploads of
 // recording chunks, writes each chunk into <out>/<ClientGuid> at its offset, and issues tickets.
+// Given a gateway port, it also starts the stand-in gateway (Gateway.cs) in front of itself.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.WebSockets;
@@ -22,15 +23,22 @@ public sealed class RecordingServer : IDisposable
     private readonly string _outputFolder;
     private readonly HttpListener _listener = new();
     private readonly ConcurrentDictionary<string, bool> _issuedTickets = new();
+    private readonly ConcurrentDictionary<string, bool> _issuedGatewayTickets = new();
     private readonly object _writeLock = new();
 
-    public RecordingServer(int port, string policyFile, string token, string outputFolder)
+    /// <summary>The stand-in gateway, when a gateway port was given.</summary>
+    public Gateway? Gateway { get; }
+
+    public RecordingServer(int port, string policyFile, string token, string outputFolder, int gatewayPort = 0, string gatewayCookie = "")
     {
         _port = port;
         _policyFile = policyFile;
         _token = token;
         _outputFolder = outputFolder;
-        _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        // Any host name: the gateway forwards requests that name the server as clients know it.
+        _listener.Prefixes.Add($"http://+:{port}/");
+        if (gatewayPort > 0)
+            Gateway = new Gateway(gatewayPort, gatewayCookie, _issuedGatewayTickets.ContainsKey);
     }
 
     public void Start()
@@ -38,10 +46,12 @@ public sealed class RecordingServer : IDisposable
         Directory.CreateDirectory(_outputFolder);
         _listener.Start();
         _ = Task.Run(AcceptLoop);
+        Gateway?.Start();
     }
 
     public void Dispose()
     {
+        Gateway?.Dispose();
         if (_listener.IsListening)
             _listener.Stop();
         _listener.Close();
@@ -140,9 +150,11 @@ public sealed class RecordingServer : IDisposable
     {
         string srTicket = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
         _issuedTickets[srTicket] = true;
+        string gatewayTicket = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
+        _issuedGatewayTickets[gatewayTicket] = true;
         var body = new JObject
         {
-            ["gatewaySTATickets"] = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)),
+            ["gatewaySTATickets"] = gatewayTicket,
             ["srserverSTATickets"] = srTicket,
             ["srserverSTATicketsTimeStamp"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(),
             ["STAServerAddress"] = $"127.0.0.1:{_port}",

@@ -33,7 +33,8 @@ namespace SessionRecording.Tests
             SRAgentService.CWA_Communicator.ClientMessageHandler(null!, new MessageReceivedEventArgs { ClientId = clientId, Message = message });
         }
 
-        protected static string OnPremiseStoreMessage(string storeUrl, string policyUrl, string serverUrl, string token = "token-1")
+        protected static string OnPremiseStoreMessage(string storeUrl, string policyUrl, string serverUrl, string token = "token-1",
+            string gatewayUrl = "https://gateway.corp.example:8443/", string ngsCookie = "ngs-cookie")
         {
             return JsonConvert.SerializeObject(new
             {
@@ -46,8 +47,8 @@ namespace SessionRecording.Tests
                     customerId = "",
                     storeType = 0,
                     srsecondaryDSAuthToken = token,
-                    gatewayUrl = "https://gateway.corp.example:8443/",
-                    ngsCookie = "ngs-cookie",
+                    gatewayUrl,
+                    ngsCookie,
                     networkType = 1,
                     srpolicyEndpoint = policyUrl,
                     srserverEndpoint = serverUrl

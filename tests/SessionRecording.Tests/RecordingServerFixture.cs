@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -8,19 +9,23 @@ using SrServer;
 namespace SessionRecording.Tests
 {
     /// <summary>
-    /// The stand-in recording server on a free loopback port, with a policy file the tests rewrite
-    /// and an output folder holding one file per recording Guid.
+    /// The stand-in recording server and its gateway on free loopback ports, with a policy file the
+    /// tests rewrite and an output folder holding one file per recording Guid.
     /// </summary>
     public sealed class RecordingServerFixture : IDisposable
     {
         public const string Token = "accepted-token";
+        public const string GatewayCookie = "gateway-cookie";
 
         public int Port { get; }
+        public int GatewayPort { get; } = FreePort();
         public string Folder { get; } = Directory.CreateTempSubdirectory("srserver-").FullName;
         public string PolicyFile => Path.Combine(Folder, "policy.json");
         public string OutputFolder => Path.Combine(Folder, "out");
         public string PolicyUrl => $"http://127.0.0.1:{Port}/SRPolicy/policy";
         public string DataUrl => $"http://127.0.0.1:{Port}/SREndpointDataApiServiceDsAuth/api/mqdata";
+        public string GatewayUrl => $"https://127.0.0.1:{GatewayPort}/";
+        public X509Certificate2 GatewayCertificate => _server.Gateway!.Certificate;
 
         private readonly RecordingServer _server;
 
@@ -28,7 +33,7 @@ namespace SessionRecording.Tests
         {
             Port = FreePort();
             WritePolicy("HTTP", 0, 0);
-            _server = new RecordingServer(Port, PolicyFile, Token, OutputFolder);
+            _server = new RecordingServer(Port, PolicyFile, Token, OutputFolder, GatewayPort, GatewayCookie);
             _server.Start();
         }
 

@@ -1,3 +1,4 @@
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Newtonsoft.Json;
 using SessionRecording.Messages;
@@ -133,6 +134,65 @@ namespace SessionRecording.Tests
             Receive(OnPremiseStoreMessage("https://store.corp.example/", _server.PolicyUrl, _server.DataUrl, RecordingServerFixture.Token));
 
             Assert.Equal(FileHeader.Length + 5, _server.WaitForFile(engine.Guid, FileHeader.Length + 5).Length);
+        }
+    
+        /// <summary>
+        /// A store whose recording server has a public name reaches it through the gateway, with the
+        /// gateway's certificate trusted for the test's duration only.
+        /// </summary>
+        private CitrixStore AddExternalStore(string ngsCookie, X509Store root)
+        {
+            root.Open(OpenFlags.ReadWrite);
+            root.Add(X509CertificateLoader.LoadCertificate(_server.GatewayCertificate.RawData));
+            _server.WritePolicy("WebSocket", 0, 0);
+            string serverUrl = $"http://sr.example.test:{_server.Port}/SREndpointDataApiServiceDsAuth/api/mqdata";
+            Receive(OnPremiseStoreMessage("https://store.corp.example/", _server.PolicyUrl, serverUrl, RecordingServerFixture.Token, _server.GatewayUrl, ngsCookie));
+            return SRAgentService.StoreHolder.TryGetStore("https://store.corp.example/");
+        }
+
+        [Fact]
+        public void ExternalStoreUploadsThroughTheGatewayOverWebSocket()
+        {
+            using var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+            try
+            {
+                var store = AddExternalStore(RecordingServerFixture.GatewayCookie, root);
+                using var engine = new FakeEngine(store);
+                engine.ReadCommand();
+                byte[] start = Encoding.ASCII.GetBytes("start-metadata");
+                byte[] graphics = Encoding.ASCII.GetBytes("graphics-data-1");
+                engine.SendData(0, 0, start);
+                engine.SendData(3, 100, graphics);
+
+                byte[] expected = FileHeader.Concat(start).Concat(graphics).ToArray();
+                Assert.Equal(expected, _server.WaitForFile(engine.Guid, expected.Length));
+                Assert.NotNull(store.DataSender);
+            }
+            finally
+            {
+                root.Remove(_server.GatewayCertificate);
+            }
+        }
+
+        [Fact]
+        public void ExternalStoreWhoseCookieTheGatewayRefusesUploadsNothing()
+        {
+            using var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+            try
+            {
+                var store = AddExternalStore("unknown-cookie", root);
+                using var engine = new FakeEngine(store);
+                engine.ReadCommand();
+                engine.SendData(0, 0, Encoding.ASCII.GetBytes("start"));
+                Thread.Sleep(1000);
+
+                Assert.Null(store.DataSender);
+                Assert.False(File.Exists(Path.Combine(_server.OutputFolder, engine.Guid.ToString())));
+            }
+            finally
+            {
+                root.Remove(_server.GatewayCertificate);
+            }
         }
     }
 }
