@@ -1,7 +1,7 @@
 namespace SessionRecording.Utils
 {
     /// <summary>
-    /// Agent settings read from HKLM under the SmartAuditor base key through RegistryHelper.
+    /// Agent settings read from HKLM under the agent's base key through RegistryHelper.
     /// </summary>
     public static class RegistryConfiguration
     {

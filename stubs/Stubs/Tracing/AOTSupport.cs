@@ -1,4 +1,4 @@
-// Stand-in for the tracing library (Citrix.Diagnostics.Tracing): the module-less trace call used
+// Stand-in for the tracing library: the module-less trace call used
 // where no trace module type is at hand.
 
 namespace Citrix.Diagnostics.Tracing;

@@ -1,4 +1,4 @@
-// Stand-in for the tracing library (Citrix.Diagnostics.Tracing): the trace context object passed
+// Stand-in for the tracing library: the trace context object passed
 // along with trace calls. Callers only create it; it carries nothing here.
 
 namespace Citrix.Diagnostics.Tracing;

@@ -1,4 +1,4 @@
-// Stand-in for the tracing library (Citrix.Diagnostics.Tracing): the attribute that names the trace
+// Stand-in for the tracing library: the attribute that names the trace
 // module a class writes under.
 
 namespace Citrix.Diagnostics.Tracing;

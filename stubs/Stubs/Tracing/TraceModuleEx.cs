@@ -1,4 +1,4 @@
-// Stand-in for the tracing library (Citrix.Diagnostics.Tracing): the per-module trace entry points.
+// Stand-in for the tracing library: the per-module trace entry points.
 // Each call writes one line to standard error under the module named by T's [TraceModule].
 
 using System.Reflection;

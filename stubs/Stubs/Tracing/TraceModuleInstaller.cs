@@ -1,4 +1,4 @@
-// Stand-in for the tracing library (Citrix.Diagnostics.Tracing): the installer base class a program
+// Stand-in for the tracing library: the installer base class a program
 // derives from and marks with [TraceModule] to declare its trace module.
 
 using System.Configuration.Install;

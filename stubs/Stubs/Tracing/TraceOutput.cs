@@ -1,4 +1,4 @@
-// Stand-in for the tracing library (Citrix.Diagnostics.Tracing): the shared writer behind the
+// Stand-in for the tracing library: the shared writer behind the
 // trace calls, which prints each trace record as one line on standard error.
 
 namespace Citrix.Diagnostics.Tracing;

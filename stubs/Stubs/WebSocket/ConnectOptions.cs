@@ -1,4 +1,4 @@
-// Stand-in for the WebSocket library (Citrix.Networking.WebSocket.Core): the options for opening a
+// Stand-in for the WebSocket library: the options for opening a
 // WebSocket connection (extra upgrade request headers and server certificate check).
 
 using System.Net.Security;

@@ -1,4 +1,4 @@
-// Stand-in for the WebSocket library (Citrix.Networking.WebSocket.Datagram): a client that opens one
+// Stand-in for the WebSocket library: a client that opens one
 // WebSocket connection and exchanges whole messages ("datagrams") over it.
 
 using System.Net.WebSockets;

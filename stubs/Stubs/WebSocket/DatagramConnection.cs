@@ -1,4 +1,4 @@
-// Stand-in for the WebSocket library (Citrix.Networking.WebSocket.Datagram): an open datagram
+// Stand-in for the WebSocket library: an open datagram
 // connection, sending each datagram as one binary WebSocket message.
 
 using System.Net.WebSockets;

@@ -1,4 +1,4 @@
-// Stand-in for the WebSocket library (Citrix.Networking.WebSocket.Datagram): the event data of the
+// Stand-in for the WebSocket library: the event data of the
 // datagram client (one received message; the end of the connection).
 
 using System.Text;

@@ -1,4 +1,4 @@
-// Stand-in for the WebSocket library (Citrix.Networking.WebSocket.Datagram): options of the
+// Stand-in for the WebSocket library: options of the
 // datagram client, letting the caller supply its own way of opening the WebSocket.
 
 using System.Net.WebSockets;

@@ -1,4 +1,4 @@
-// Stand-in for the WebSocket library (Citrix.Networking.WebSocket): the SOCKS5 client handshake
+// Stand-in for the WebSocket library: the SOCKS5 client handshake
 // (RFC 1928 with RFC 1929 username/password) its connector uses to reach the target through a proxy.
 
 using System.Net;

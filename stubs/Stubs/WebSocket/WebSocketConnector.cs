@@ -1,4 +1,4 @@
-// Stand-in for the WebSocket library (Citrix.Networking.WebSocket): the connector that opens a
+// Stand-in for the WebSocket library: the connector that opens a
 // client WebSocket through a SOCKS5 proxy (optionally over TLS to the proxy), with a hook to wrap
 // the tunnelled stream (e.g. in TLS to the target) before the upgrade.
 

@@ -1,4 +1,4 @@
-// Stand-in for the WebSocket library (Citrix.Networking.WebSocket): the client side of the HTTP/1.1
+// Stand-in for the WebSocket library: the client side of the HTTP/1.1
 // WebSocket opening handshake (RFC 6455 section 4) over an already connected stream.
 
 using System.Security.Cryptography;
