@@ -138,11 +138,11 @@ namespace SessionRecording.Tests
     
         /// <summary>
         /// A store whose recording server has a public name reaches it through the gateway, with the
-        /// gateway's certificate trusted for the test's duration only.
+        /// gateway's certificate trusted until the test ends.
         /// </summary>
-        private CitrixStore AddExternalStore(string ngsCookie, X509Store root)
+        private CitrixStore AddExternalStore(string ngsCookie)
         {
-            root.Open(OpenFlags.ReadWrite);
+            using var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser, OpenFlags.ReadWrite);
             root.Add(X509CertificateLoader.LoadCertificate(_server.GatewayCertificate.RawData));
             _server.WritePolicy("WebSocket", 0, 0);
             string serverUrl = $"http://sr.example.test:{_server.Port}/SREndpointDataApiServiceDsAuth/api/mqdata";
@@ -150,49 +150,40 @@ namespace SessionRecording.Tests
             return SRAgentService.StoreHolder.TryGetStore("https://store.corp.example/");
         }
 
+        public override void Dispose()
+        {
+            base.Dispose();
+            using var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser, OpenFlags.ReadWrite);
+            root.Remove(_server.GatewayCertificate);
+        }
+
         [Fact]
         public void ExternalStoreUploadsThroughTheGatewayOverWebSocket()
         {
-            using var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
-            try
-            {
-                var store = AddExternalStore(RecordingServerFixture.GatewayCookie, root);
-                using var engine = new FakeEngine(store);
-                engine.ReadCommand();
-                byte[] start = Encoding.ASCII.GetBytes("start-metadata");
-                byte[] graphics = Encoding.ASCII.GetBytes("graphics-data-1");
-                engine.SendData(0, 0, start);
-                engine.SendData(3, 100, graphics);
+            var store = AddExternalStore(RecordingServerFixture.GatewayCookie);
+            using var engine = new FakeEngine(store);
+            engine.ReadCommand();
+            byte[] start = Encoding.ASCII.GetBytes("start-metadata");
+            byte[] graphics = Encoding.ASCII.GetBytes("graphics-data-1");
+            engine.SendData(0, 0, start);
+            engine.SendData(3, 100, graphics);
 
-                byte[] expected = FileHeader.Concat(start).Concat(graphics).ToArray();
-                Assert.Equal(expected, _server.WaitForFile(engine.Guid, expected.Length));
-                Assert.NotNull(store.DataSender);
-            }
-            finally
-            {
-                root.Remove(_server.GatewayCertificate);
-            }
+            byte[] expected = FileHeader.Concat(start).Concat(graphics).ToArray();
+            Assert.Equal(expected, _server.WaitForFile(engine.Guid, expected.Length));
+            Assert.NotNull(store.DataSender);
         }
 
         [Fact]
         public void ExternalStoreWhoseCookieTheGatewayRefusesUploadsNothing()
         {
-            using var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
-            try
-            {
-                var store = AddExternalStore("unknown-cookie", root);
-                using var engine = new FakeEngine(store);
-                engine.ReadCommand();
-                engine.SendData(0, 0, Encoding.ASCII.GetBytes("start"));
-                Thread.Sleep(1000);
+            var store = AddExternalStore("unknown-cookie");
+            using var engine = new FakeEngine(store);
+            engine.ReadCommand();
+            engine.SendData(0, 0, Encoding.ASCII.GetBytes("start"));
+            Thread.Sleep(1000);
 
-                Assert.Null(store.DataSender);
-                Assert.False(File.Exists(Path.Combine(_server.OutputFolder, engine.Guid.ToString())));
-            }
-            finally
-            {
-                root.Remove(_server.GatewayCertificate);
-            }
+            Assert.Null(store.DataSender);
+            Assert.False(File.Exists(Path.Combine(_server.OutputFolder, engine.Guid.ToString())));
         }
     }
 }
