@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using SessionRecording.Messages;
@@ -16,8 +17,8 @@ namespace SessionRecording
     public class CWACommunicator
     {
         /// <summary>
-        /// Taken from the last client that connected and stamped onto each store this communicator
-        /// adds.
+        /// Taken from the last client that connected; a store takes the session of the client that
+        /// reported it, and this one only when that client's session is not known.
         /// </summary>
         public int SessionID { get; set; }
         private string tracePrefix = "CWA:";
@@ -25,9 +26,15 @@ namespace SessionRecording
         PipeServer _pipeServer = null!;
 
         /// <summary>
-        /// The store named by the last valid store message; cleared on switch, disconnect and exit.
+        /// The store each client named in its last valid store message, by client id; a client's
+        /// entry is replaced on switch and dropped on its disconnect and exit.
         /// </summary>
-        public CitrixStore? CurrentStore;
+        public readonly ConcurrentDictionary<string, CitrixStore> ClientStores = new ConcurrentDictionary<string, CitrixStore>();
+
+        /// <summary>
+        /// The session of each connected client, by client id.
+        /// </summary>
+        private readonly ConcurrentDictionary<string, int> _clientSessionIds = new ConcurrentDictionary<string, int>();
 
         /// <summary>
         /// Static but rebuilt by each constructor, so the last instance built owns the handler
@@ -73,12 +80,12 @@ namespace SessionRecording
         }
 
         /// <summary>
-        /// A later connection overwrites SessionID, so stores added after that carry the new
-        /// session.
+        /// A later connection overwrites SessionID; each client's own session is kept by its id.
         /// </summary>
         public void ClientConnectedHandler(object sender, ClientConnectedEventArgs args)
         {
             SessionID = args.ClientSessionID;
+            _clientSessionIds[args.ClientId] = args.ClientSessionID;
 
             Log.TraceInformation($"{tracePrefix} {args.ClientId} connected to {(sender as PipeServer)?.ServerId}");
         }
@@ -90,10 +97,10 @@ namespace SessionRecording
         {
             Log.TraceInformation(tracePrefix +  " " + args.ClientId + " disconnect");
 
-            if (CurrentStore != null)
+            _clientSessionIds.TryRemove(args.ClientId, out _);
+            if (ClientStores.TryRemove(args.ClientId, out var CurrentStore))
             {
                 SRAgentService.StoreHolder.TryRemoveStore(CurrentStore, true);
-                CurrentStore = null;
             }
         }
 
@@ -105,7 +112,8 @@ namespace SessionRecording
         {
             string message = args.Message;
 
-            Log.TraceInformation($"{tracePrefix} {message} from {args.ClientId}");
+            // The message carries the client's tokens and cookie, so only its length is traced.
+            Log.TraceInformation($"{tracePrefix} message of {message.Length} characters from {args.ClientId}");
 
             try
             {
@@ -141,6 +149,7 @@ namespace SessionRecording
                 AOTSupport.TraceInformation(tracePrefix + " Enter HandleStoreInformation_CWA2SR");
 
                 var assemble = JsonConvert.DeserializeObject<C2S_ClientMessage<C2S_StoreInformationMessageBasePayload>>(message);
+                ClientStores.TryGetValue(clientId, out CitrixStore? CurrentStore);
 
                 if (assemble == null)
                 {
@@ -238,12 +247,13 @@ namespace SessionRecording
                     }
 
                     CurrentStore.CWA_DSAuth_2ndToken = storePayload.SrSecondaryDSAuthToken;
-                    CurrentStore.SessionID = SessionID;
+                    CurrentStore.SessionID = _clientSessionIds.TryGetValue(clientId, out int clientSessionId) ? clientSessionId : SessionID;
                     CurrentStore.UserName = assemble.payload.Username;
 
                     // Added even when the store was found, passing notFound so the list can tell a
                     // new store from an update.
                     SRAgentService.StoreHolder.TryAddStore(CurrentStore, true, notFound);
+                    ClientStores[clientId] = CurrentStore;
                 }
             }
             catch (Exception ex)
@@ -254,7 +264,7 @@ namespace SessionRecording
 
         /// <summary>
         /// Removes the stores named by the exit type, replies ReadyForExit to the same client, and
-        /// always clears CurrentStore.
+        /// always drops the client's store entry.
         /// </summary>
         public void HandleExit_CWA2SR(string message, string clientId)
         {
@@ -277,6 +287,7 @@ namespace SessionRecording
                 }
                 else
                 {
+                    ClientStores.TryGetValue(clientId, out var CurrentStore);
                     SRAgentService.StoreHolder.TryRemoveStore(CurrentStore, true);
                 }
 
@@ -297,9 +308,9 @@ namespace SessionRecording
             }
             finally
             {
-                // Runs even when the reply could not be sent, so a later store message always
-                // starts with no current store.
-                CurrentStore = null;
+                // Runs even when the reply could not be sent, so a later store message from this
+                // client always starts with no current store.
+                ClientStores.TryRemove(clientId, out _);
             }
         }
 

@@ -12,11 +12,24 @@ namespace SessionRecording.Tests
         [Fact]
         public void StoreInformationAddsTheStoreWithItsFields()
         {
-            Receive(OnPremiseStoreMessage("https://store-a.corp.example/", NoPolicyServer, "https://sr.corp.example/SREndpointDataApiServiceDsAuth/api/mqdata"));
+            var trace = new StringWriter();
+            var standardError = Console.Error;
+            Console.SetError(trace);
+            try
+            {
+                Receive(OnPremiseStoreMessage("https://store-a.corp.example/", NoPolicyServer, "https://sr.corp.example/SREndpointDataApiServiceDsAuth/api/mqdata"));
+            }
+            finally
+            {
+                Console.SetError(standardError);
+            }
 
+            // The store's secrets stay out of the trace.
+            Assert.DoesNotContain("token-1", trace.ToString());
+            Assert.DoesNotContain("ngs-cookie", trace.ToString());
             var store = SRAgentService.StoreHolder.TryGetStore("https://store-a.corp.example/");
             Assert.NotNull(store);
-            Assert.Same(store, SRAgentService.CWA_Communicator.CurrentStore);
+            Assert.Same(store, SRAgentService.CWA_Communicator.ClientStores["client-1"]);
             Assert.True(store.CWAActived);
             Assert.Equal(C2S_StoreReachabilityMode.External, store.NetworkType);
             Assert.Equal("wss://sr.corp.example/SREndpointDataApiServiceDsAuth/api/mqdata3", store.SRWSServerAddress);
@@ -34,7 +47,7 @@ namespace SessionRecording.Tests
             Receive(OnPremiseStoreMessage("", NoPolicyServer, "https://sr.corp.example/"));
 
             Assert.Empty(SRAgentService.StoreHolder.StoresDic);
-            Assert.Null(SRAgentService.CWA_Communicator.CurrentStore);
+            Assert.Empty(SRAgentService.CWA_Communicator.ClientStores);
         }
 
         [Fact]
@@ -59,7 +72,7 @@ namespace SessionRecording.Tests
             Receive(OnPremiseStoreMessage("https://store-b.corp.example/", NoPolicyServer, "https://sr.corp.example/"));
 
             Assert.Null(SRAgentService.StoreHolder.TryGetStore("https://store-a.corp.example/"));
-            Assert.Same(SRAgentService.StoreHolder.TryGetStore("https://store-b.corp.example/"), SRAgentService.CWA_Communicator.CurrentStore);
+            Assert.Same(SRAgentService.StoreHolder.TryGetStore("https://store-b.corp.example/"), SRAgentService.CWA_Communicator.ClientStores["client-1"]);
         }
 
         [Fact]
@@ -71,7 +84,7 @@ namespace SessionRecording.Tests
 
             Receive(ExitMessage((int)C2S_ExitType.Logoff));
             Assert.Equal(new[] { "https://other.corp.example/" }, SRAgentService.StoreHolder.StoresDic.Keys);
-            Assert.Null(SRAgentService.CWA_Communicator.CurrentStore);
+            Assert.Empty(SRAgentService.CWA_Communicator.ClientStores);
 
             Receive(OnPremiseStoreMessage("https://store-a.corp.example/", NoPolicyServer, "https://sr.corp.example/"));
             Receive(ExitMessage((int)C2S_ExitType.Exit));
@@ -79,14 +92,19 @@ namespace SessionRecording.Tests
         }
 
         [Fact]
-        public void ClientDisconnectRemovesTheCurrentStore()
+        public void ClientDisconnectRemovesOnlyThatClientsStore()
         {
-            Receive(OnPremiseStoreMessage("https://store-a.corp.example/", NoPolicyServer, "https://sr.corp.example/"));
+            SRAgentService.CWA_Communicator.ClientConnectedHandler(null!, new ClientConnectedEventArgs { ClientId = "client-1", ClientSessionID = 1 });
+            SRAgentService.CWA_Communicator.ClientConnectedHandler(null!, new ClientConnectedEventArgs { ClientId = "client-2", ClientSessionID = 2 });
+            Receive(OnPremiseStoreMessage("https://store-a.corp.example/", NoPolicyServer, "https://sr.corp.example/"), "client-1");
+            Receive(OnPremiseStoreMessage("https://store-b.corp.example/", NoPolicyServer, "https://sr.corp.example/"), "client-2");
+            Assert.Equal(1, SRAgentService.StoreHolder.TryGetStore("https://store-a.corp.example/").SessionID);
+            Assert.Equal(2, SRAgentService.StoreHolder.TryGetStore("https://store-b.corp.example/").SessionID);
 
             SRAgentService.CWA_Communicator.ClientDisconnectedHandler(null!, new ClientDisconnectedEventArgs { ClientId = "client-1" });
 
-            Assert.Empty(SRAgentService.StoreHolder.StoresDic);
-            Assert.Null(SRAgentService.CWA_Communicator.CurrentStore);
+            Assert.Equal(new[] { "https://store-b.corp.example/" }, SRAgentService.StoreHolder.StoresDic.Keys);
+            Assert.Equal(new[] { "client-2" }, SRAgentService.CWA_Communicator.ClientStores.Keys);
         }
 
         [Fact]
@@ -97,7 +115,7 @@ namespace SessionRecording.Tests
             Receive("""{"messageId":7,"storeUrl":"https://store-b.corp.example/","payload":{}}""");
 
             Assert.Equal(new[] { "https://store-a.corp.example/" }, SRAgentService.StoreHolder.StoresDic.Keys);
-            Assert.NotNull(SRAgentService.CWA_Communicator.CurrentStore);
+            Assert.NotEmpty(SRAgentService.CWA_Communicator.ClientStores);
         }
     }
 }

@@ -42,22 +42,26 @@ namespace SessionRecording.NamedPipe.Server
                // Deny network logons so only local processes can open the pipe. This is paired
                // with the signature check made on each connect.
                var networkSecurity = new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.NetworkSid, null), PipeAccessRights.FullControl, AccessControlType.Deny);
-               var allowAuthenticatedUsersInCurrentDesktopAccess = new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.CreateNewInstance | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadPermissions, AccessControlType.Allow);
+               // Clients may read and write but not create instances, so only the service's own
+               // account can serve this pipe name.
+               var allowAuthenticatedUsersInCurrentDesktopAccess = new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadPermissions, AccessControlType.Allow);
+               var allowServiceAccount = new PipeAccessRule(WindowsIdentity.GetCurrent().User!, PipeAccessRights.FullControl, AccessControlType.Allow);
 
                pipeSecurity.AddAccessRule(allowAuthenticatedUsersInCurrentDesktopAccess);
+               pipeSecurity.AddAccessRule(allowServiceAccount);
                pipeSecurity.AddAccessRule(networkSecurity);
 
                // The maxNumberOfServerInstances argument is not used; the maximum allowed instance
                // count is passed instead.
                _pipeServer = NamedPipeServerStreamAcl.Create(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, numberOfServerInstances, numberOfServerInstances, pipeSecurity, HandleInheritability.None);
 
-               // If creation throws, the error is traced and swallowed, so _pipeServer stays null
-               // and the first Start call will throw.
+               // If creation throws, the error is traced and passed on to the caller.
                Id = Guid.NewGuid().ToString();
             }
             catch (Exception ex)
             {
-                TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(new TC(), "Get exception when construct InternalPipeServer class");
+                TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(new TC(), "Get exception when construct InternalPipeServer class: " + ex.Message);
+                throw;
             }
         }
 
@@ -163,7 +167,7 @@ namespace SessionRecording.NamedPipe.Server
                     const int messagePrefixLengthInBytes = sizeof(int);
                     var messagePrefixLength = new byte[messagePrefixLengthInBytes];
                     // The read is started before the ready signal, so the caller only resumes once
-                    // a read is pending. A short read of the prefix is not retried.
+                    // a read is pending. A short read of the prefix is completed below.
                     var readMessageTask = _pipeServer.ReadAsync(messagePrefixLength);
                     if (checkForReadyEvent)
                     {
@@ -174,7 +178,13 @@ namespace SessionRecording.NamedPipe.Server
                         checkForReadyEvent = false;
                     }
 
-                    if (await readMessageTask > 0)
+                    var prefixBytesRead = await readMessageTask;
+                    if (prefixBytesRead > 0 && prefixBytesRead < messagePrefixLengthInBytes)
+                    {
+                        await _pipeServer.ReadExactlyAsync(messagePrefixLength, prefixBytesRead, messagePrefixLengthInBytes - prefixBytesRead);
+                    }
+
+                    if (prefixBytesRead > 0)
                     {
                         var messageLength = BitConverter.ToInt32(messagePrefixLength);
                         // A prefix of 0 or less gives no body bytes and is handled like an end of
@@ -214,6 +224,23 @@ namespace SessionRecording.NamedPipe.Server
             catch (Exception ex)
             {
                 TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(new TC(), "exception caught in ReadMessageAsync : " + ex.ToString());
+                // A caller still waiting for the first read holds the lock, so it is released
+                // first. A failed read then ends the connection as an end of stream does.
+                readyEvent?.Set();
+                readyEvent = null;
+                lock (_lockingObject)
+                {
+                    if (!_isStopping)
+                    {
+                        OnDisconnected();
+                        Stop();
+                    }
+                }
+            }
+            finally
+            {
+                // Releases the caller when the loop ends before its first read.
+                readyEvent?.Set();
             }
         }
 
