@@ -235,7 +235,7 @@ namespace SessionRecording
                 }
                 else
                 {
-                    string httpAddress = isCloud ? policy.ServerBaseURL + "SREndpointDataApiServiceDsAuth/api/mqdata" : SRServerAddress;
+                    string httpAddress = isCloud ? policy.ServerBaseURL.TrimEnd('/') + "/SREndpointDataApiServiceDsAuth/api/mqdata" : SRServerAddress;
                     DataSender = new DataTransfer(new Uri(httpAddress), CWA_DSAuth_2ndToken, NetworkType, CWA_NSC_AAAC);
                 }
             }

@@ -105,8 +105,8 @@ namespace SessionRecording
 
         /// <summary>
         /// Blocks the caller until the response is read. A success status whose body fails to parse
-        /// gives -6, a 401 gives -5, and every other outcome keeps -3. A null body on success also
-        /// returns -3.
+        /// gives -6, a 401 gives -5, and every other outcome keeps -3. An empty or null body on
+        /// success also returns -3.
         /// </summary>
         private DataTransferResult SendDataByHttp(byte[] datas)
         {
@@ -143,7 +143,7 @@ namespace SessionRecording
                         // The server's JSON replaces the local result entirely, so its ResultCode
                         // and TransferredMsgNum are whatever the server sent.
                         var ret = JsonConvert.DeserializeObject<DataTransferResult>(responseContent);
-                        return ret;
+                        return ret ?? transferResult;
                     }
                     catch
                     {
@@ -165,14 +165,19 @@ namespace SessionRecording
 
         /// <summary>
         /// Overwrites all four ticket properties at once. A later reconnect in SendDataByWS reuses
-        /// these values, so the newest tickets are the ones used.
+        /// these values, so the newest tickets are the ones used. A reply that never came (all
+        /// zeros) keeps the tickets as they were.
         /// </summary>
         private void parseSTATicket(byte[] bytes)
         {
             var ststoString = Encoding.UTF8.GetString(bytes);
 
             // The reply buffer may carry trailing zero bytes after the JSON.
-            var staTicket = JsonConvert.DeserializeObject<staTickets>(ststoString);
+            if (JsonConvert.DeserializeObject<staTickets?>(ststoString) is not staTickets staTicket)
+            {
+                Trace.TraceInformation("parseSTATicket got no tickets, keeping the current ones");
+                return;
+            }
 
             NgsSta = staTicket.gatewaySTATickets;
             SrSta = staTicket.srserverSTATickets;
@@ -232,16 +237,17 @@ namespace SessionRecording
         /// <summary>
         /// One request/response exchange at a time under the instance lock. The send waits at most
         /// 1 s for the gate and the reply at most 10 s. On timeout the cleared buffer is returned,
-        /// so callers then parse zeros. The returned array is the shared field and can be
-        /// reallocated or overwritten by the next receive.
+        /// so callers then parse zeros. The returned array is a copy taken under the lock, so the
+        /// next exchange cannot change it.
         /// </summary>
         private byte[] WS2SendData(byte[] data)
         {
             Trace.TraceInformation("WS2SendData  data:{0}", data.Length);
             lock (this)
             {
-                // Clears stale bytes from the previous reply before this exchange.
+                // Clears stale bytes and a late reply's signal from the previous exchange.
                 Array.Clear(m_ws2Buf, 0, m_ws2Buf.Length);
+                m_ws2RcvEvt.Reset();
 
                 m_ws2SndEvt.WaitOne(1000);
                 if (m_ws2Connect != null && !m_senderWS2.IsDisposed)
@@ -252,9 +258,8 @@ namespace SessionRecording
                 m_ws2RcvEvt.WaitOne(10000);
                 
                 Trace.TraceInformation("WS2SendData  response received");
+                return (byte[])m_ws2Buf.Clone();
             }
-
-            return m_ws2Buf;
         }
 
         private void WsQuerySTA2(string srStaTimeStamp)
@@ -363,7 +368,8 @@ namespace SessionRecording
                 receivedData = WS2SendData(byteToSend);
                 Trace.TraceInformation("SendDataByWS================receivedData:{0}", Encoding.UTF8.GetString(receivedData));
 
-                transferResult = JsonConvert.DeserializeObject<DataTransferResult>(Encoding.UTF8.GetString(receivedData));
+                // A reply that timed out leaves zeros, which parse to null and keep -1.
+                transferResult = JsonConvert.DeserializeObject<DataTransferResult>(Encoding.UTF8.GetString(receivedData)) ?? transferResult;
             }
             catch (System.Net.WebSockets.WebSocketException e)
             {
@@ -517,8 +523,8 @@ namespace SessionRecording
 
                 //prefetch sta on demand                
                 {
-                    // Fetches fresh tickets right away, then restarts any earlier timer. The timer
-                    // closure captures the original timestamp, not later ones.
+                    // Fetches fresh tickets right away, then restarts any earlier timer. Each tick
+                    // queries with the newest timestamp.
                     WsQuerySTA2(srStaTimeStamp);
                     if (m_QerySTAtimer != null)
                     {
@@ -536,7 +542,7 @@ namespace SessionRecording
                         if (m_IsSndDataBeforeTimerTrigger)
                         {
                             Trace.TraceInformation("Websocket2 QuerySTA");
-                            WsQuerySTA2(srStaTimeStamp);
+                            WsQuerySTA2(SrStaTimeStamp);
                         }
                     };
                     m_QerySTAtimer.Start();

@@ -46,7 +46,7 @@ namespace SessionRecording.Tests
                 TransferProtocol = transferProtocol,
                 RolloverFileSizeInMB = rolloverFileSizeInMB,
                 RolloverTimeInHours = rolloverTimeInHours,
-                ServerBaseURL = $"http://127.0.0.1:{Port}/",
+                ServerBaseURL = $"http://127.0.0.1:{Port}",
             };
             File.WriteAllText(PolicyFile, JsonConvert.SerializeObject(policy));
         }

@@ -29,10 +29,12 @@ namespace SessionRecording.Tests
             Assert.StartsWith("Invalid URL:", UriHelper.BuildWebSocketUrl("ftp://sr.corp.example/"));
         }
 
-        [Fact]
-        public void BuildWebSocketUrlAppendsTheDataPath()
+        [Theory]
+        [InlineData("https://cloud.example/base/")]
+        [InlineData("https://cloud.example/base")]
+        public void BuildWebSocketUrlAppendsTheDataPath(string serverBaseUrl)
         {
-            Assert.Equal("wss://cloud.example/base/SREndpointDataApiServiceDsAuth/api/mqdata3", UriHelper.BuildWebSocketUrl("https://cloud.example/base/"));
+            Assert.Equal("wss://cloud.example/base/SREndpointDataApiServiceDsAuth/api/mqdata3", UriHelper.BuildWebSocketUrl(serverBaseUrl));
         }
 
         [Theory]

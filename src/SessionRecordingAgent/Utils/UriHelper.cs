@@ -69,7 +69,7 @@ namespace SessionRecordingAgent.Utils
                 // 拼接SR agent路径
                 string websocketUrlStr = wsUriBuilder.ToString();
                 
-                return websocketUrlStr + @"SREndpointDataApiServiceDsAuth/api/mqdata3";
+                return websocketUrlStr.TrimEnd('/') + @"/SREndpointDataApiServiceDsAuth/api/mqdata3";
             }
             catch (Exception ex)
             {
