@@ -79,42 +79,54 @@ namespace SessionRecording
         {
             try
             {
-                // The token is only checked between accepts. A pending accept ends when Stop stops
-                // the listener.
+                // A pending accept ends when Stop cancels the token.
                 while (!cancellationToken.IsCancellationRequested)
                 {
-                    var tcpClient = await m_listener!.AcceptTcpClientAsync();
-
-                    if (IsClientValid(tcpClient))
+                    var tcpClient = await m_listener!.AcceptTcpClientAsync(cancellationToken);
+                    try
                     {
-                        // Only loopback clients reach this point, so the remote port matches a row
-                        // in this machine's TCP table.
-                        int pid = GetPidFromPort(((IPEndPoint)tcpClient.Client.RemoteEndPoint!).Port);
-                        if (pid != 0)
+                        if (IsClientValid(tcpClient))
                         {
-                            var store = SRAgentService.StoreHolder.GetStoreByClientPid(pid);
-                            if (store != null)
+                            // Only loopback clients reach this point, so the remote port matches a row
+                            // in this machine's TCP table.
+                            int pid = GetPidFromPort(((IPEndPoint)tcpClient.Client.RemoteEndPoint!).Port);
+                            if (pid != 0)
                             {
-                                // If the pid has no entry in the map, id is left at its default
-                                // value.
-                                store.PidAndGuidMapDic.TryGetValue(pid, out Guid id);
-                                var tcpClientWrapper = new TcpClientWrapper(tcpClient, id, pid, store);
-                                store?.ClientsInStore.TryAdd(id, tcpClientWrapper);
-                                // This is not awaited, so the loop goes back to accepting while
-                                // the client is handled.
-                                _ = tcpClientWrapper.HandleClientAsync(cancellationToken: cancellationToken);
+                                var store = SRAgentService.StoreHolder.GetStoreByClientPid(pid);
+                                if (store != null)
+                                {
+                                    // If the pid has no entry in the map, id is left at its default
+                                    // value.
+                                    store.PidAndGuidMapDic.TryGetValue(pid, out Guid id);
+                                    var tcpClientWrapper = new TcpClientWrapper(tcpClient, id, pid, store);
+                                    store?.ClientsInStore.TryAdd(id, tcpClientWrapper);
+                                    // This is not awaited, so the loop goes back to accepting while
+                                    // the client is handled.
+                                    _ = tcpClientWrapper.HandleClientAsync(cancellationToken: cancellationToken);
+                                }
+                                else
+                                {
+                                    tcpClient.Close();
+                                    Citrix.Diagnostics.Tracing.TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Citrix.Diagnostics.Tracing.TC.Create(), $"Rejected connection from process {pid} with no store.");
+                                }
+                            }
+                            else
+                            {
+                                tcpClient.Close();
+                                Citrix.Diagnostics.Tracing.TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Citrix.Diagnostics.Tracing.TC.Create(), "Rejected connection from unauthorized local client.");
                             }
                         }
                         else
                         {
                             tcpClient.Close();
-                            Citrix.Diagnostics.Tracing.TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Citrix.Diagnostics.Tracing.TC.Create(), "Rejected connection from unauthorized local client.");
+                            Citrix.Diagnostics.Tracing.TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Citrix.Diagnostics.Tracing.TC.Create(), "Rejected connection from unauthorized client.");
                         }
                     }
-                    else
+                    catch (Exception ex)
                     {
+                        // A client that fails before it is handed on is dropped, and accepting goes on.
                         tcpClient.Close();
-                        Citrix.Diagnostics.Tracing.TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Citrix.Diagnostics.Tracing.TC.Create(), "Rejected connection from unauthorized client.");
+                        Citrix.Diagnostics.Tracing.TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Citrix.Diagnostics.Tracing.TC.Create(), "Dropped connection: " + ex.Message);
                     }
                 }
             }

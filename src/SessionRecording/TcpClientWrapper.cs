@@ -32,7 +32,7 @@ namespace SessionRecording
         public TcpClient m_TcpClient { get; set; }
         /// <summary>
         /// Identifies the current recording file, not the connection; a File End message replaces
-        /// it with the pending rollover GUID.
+        /// it with the pending rollover GUID, and a Begin after a File End with none takes a new one.
         /// </summary>
         public Guid m_Guid { get; set; }
         /// <summary>
@@ -61,13 +61,6 @@ namespace SessionRecording
             // GUID while m_Guid can change during the session.
             Guid guid = m_Guid; // GUID the client was registered with; m_Guid changes on rollover
 
-            // Ensure CitrixStore is properly initialized
-            m_citrixStore.CreateDataTransferIfNeed();
-
-            // The begin command goes out before any read, so the capture process gets its target
-            // list as soon as it connects.
-            BeginGatherData();
-
             // The buffer holds unread bytes from bufferHandledOffset up to bufferCachedOffset;
             // both return to a zero base after each read pass.
             int bufferCachedOffset = 0;
@@ -76,6 +69,13 @@ namespace SessionRecording
 
             try
             {
+                // Ensure CitrixStore is properly initialized
+                m_citrixStore.CreateDataTransferIfNeed();
+
+                // The begin command goes out before any read, so the capture process gets its target
+                // list as soon as it connects.
+                BeginGatherData();
+
                 // Inside try so finally always runs and all objects are disposed
                 if (m_TcpClient == null)
                 {
@@ -225,15 +225,17 @@ namespace SessionRecording
                 try
                 {
                     // GetProcessById throws if the process has already exited; the session map
-                    // entry then stays and only a warning is logged.
+                    // entry is then found by its pid. Only this engine's own entry is removed.
                     var proc = System.Diagnostics.Process.GetProcessById((int)m_clientPid);
                     if (proc != null)
-                        m_citrixStore.SessionAndSRGEngineMapDic.TryRemove(proc.SessionId, out int removedPid);
+                        m_citrixStore.SessionAndSRGEngineMapDic.TryRemove(new KeyValuePair<int, int>(proc.SessionId, m_clientPid));
                 }
                 catch (Exception ex)
                 {
                     TraceModuleEx<SREndPointTraceModuleInstaller>
                         .TraceWarning($"Failed to get Process by PID {m_clientPid}: {ex.Message}");
+                    foreach (var sessionEntry in m_citrixStore.SessionAndSRGEngineMapDic.Where(entry => entry.Value == m_clientPid))
+                        m_citrixStore.SessionAndSRGEngineMapDic.TryRemove(sessionEntry);
                 }
                 // Runs even when the process lookup failed, so the PID-to-GUID entry is always
                 // cleared.
@@ -270,6 +272,12 @@ namespace SessionRecording
                 {
                     case 0: // Begin
                         {
+                            // A file that follows a File End with no rollover gets its own GUID.
+                            if (m_Guid == Guid.Empty)
+                            {
+                                m_Guid = Guid.NewGuid();
+                            }
+
                             // File header layout: 6-byte marker, major and minor version, two
                             // attribute flags and a 1-byte empty capability list, 11 bytes in all.
                             List<byte> tXTISFile = new List<byte>(16);
@@ -375,8 +383,8 @@ namespace SessionRecording
                             TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation($"HandleEndMetadataAsync finished, CurTimeInMS: {curTimeInMS}");
 
                             m_fileOffset = 0;    // Reset for next file
-                            // With no rollover pending this sets m_Guid to Guid.Empty, so later
-                            // chunks carry an empty client GUID until the next rollover.
+                            // With no rollover pending this sets m_Guid to Guid.Empty: no file is
+                            // open until the next Begin gives the new file its GUID.
                             m_Guid = m_nextGuid; // Set for next file; empty unless a rollover was requested
                             m_nextGuid = Guid.Empty; // Clear next GUID after using it for a new file
                             break;
@@ -445,9 +453,8 @@ namespace SessionRecording
             TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation($"SendDataToClientAsync data:{data} clientId:{clientId}.");
             // Convert string command to byte array
             byte[] cmd2SendToClient = Encoding.UTF8.GetBytes(data);
-            // The byte overload is called without await, so this method returns before the write
-            // finishes and write errors are not seen here.
-            SendDataToClientAsync(clientId, cmd2SendToClient, cancellationToken);
+            // The byte overload is awaited, so write errors reach the caller.
+            await SendDataToClientAsync(clientId, cmd2SendToClient, cancellationToken);
         }
 
         public async Task SendDataToClientAsync(Guid clientId, byte[] data, CancellationToken cancellationToken = default)

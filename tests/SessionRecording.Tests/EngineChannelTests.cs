@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using Xunit;
 
@@ -102,7 +104,7 @@ namespace SessionRecording.Tests
         }
 
         [Fact]
-        public void LimitsOfZeroNeverRollOver()
+        public void LimitsOfZeroNeverRollOverAndTheNextFileGetsANewGuid()
         {
             using var engine = StartEngine();
             engine.SendData(0, 0, Encoding.ASCII.GetBytes("S"));
@@ -111,6 +113,32 @@ namespace SessionRecording.Tests
 
             _server.WaitForFile(engine.Guid, HeaderLength + 2 + 700 * 1024);
             Assert.Equal(Guid.Empty, engine.Wrapper.m_Guid);
+
+            engine.SendData(0, 0, Encoding.ASCII.GetBytes("N"));
+            Assert.True(SpinWait.SpinUntil(() => engine.Wrapper.m_Guid != Guid.Empty, 5000));
+            Assert.Equal(HeaderLength + 1, _server.WaitForFile(engine.Wrapper.m_Guid, HeaderLength + 1).Length);
+        }
+
+        [Fact]
+        public void ConnectionsThatCannotBeHandedOnAreClosedAndAcceptingGoesOn()
+        {
+            int port = RecordingServerFixture.FreePort();
+            var server = new ConcurrentSocketServer(IPAddress.Loopback, port);
+            try
+            {
+                // No engine is registered, and on Linux the owner lookup itself fails.
+                for (int client = 0; client < 2; client++)
+                {
+                    using var engine = new TcpClient();
+                    engine.Connect(IPAddress.Loopback, port);
+                    engine.GetStream().ReadTimeout = 5000;
+                    Assert.Equal(0, engine.GetStream().Read(new byte[1]));
+                }
+            }
+            finally
+            {
+                server.Stop();
+            }
         }
     }
 }
