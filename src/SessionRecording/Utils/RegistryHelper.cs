@@ -69,21 +69,23 @@ namespace SessionRecording.Utils
         #endregion
         #region [ Variable ]
         /// <summary>
-        /// Keyed by the caller's sub-key name alone, not by which base path or registry view
-        /// satisfied the open. Entries are never removed and their handles are never disposed.
+        /// Keyed by the caller's sub-key name alone, not by which base path satisfied the open; the
+        /// 64-bit view has a cache of its own. Entries are never removed and their handles are
+        /// never disposed.
         /// </summary>
         private static Dictionary<string, Microsoft.Win32.RegistryKey> m_ReadonlyHklmRegKeys;
+        private static Dictionary<string, Microsoft.Win32.RegistryKey> m_ReadonlyHklmX64RegKeys;
         private static Dictionary<string, Microsoft.Win32.RegistryKey> m_WriteableHklmRegKeys;
         private static Dictionary<string, Microsoft.Win32.RegistryKey> m_ReadonlyHkcuRegKeys;
         private static Dictionary<string, Microsoft.Win32.RegistryKey> m_WriteableHkcuRegKeys;
         #endregion
         #region [ Method ]
         [DllImport("Advapi32.dll", EntryPoint = "RegOpenKeyEx", SetLastError = true)]
-        private static extern uint RegOpenKeyEx(UIntPtr hKey, String lpSubKey, uint ulOptions, int samDesired, out int phkResult);
+        private static extern uint RegOpenKeyEx(UIntPtr hKey, String lpSubKey, uint ulOptions, int samDesired, out IntPtr phkResult);
         [DllImport("Advapi32.dll", EntryPoint = "RegCloseKey", SetLastError = true)]
-        private static extern uint RegCloseKey(int hKey);
+        private static extern uint RegCloseKey(IntPtr hKey);
         [DllImport("advapi32.dll", SetLastError = true)]
-        public static extern int RegQueryValueEx(int hKey, string lpValueName, int lpReserved, ref uint lpType, System.Text.StringBuilder lpData, ref uint lpcbData);
+        public static extern int RegQueryValueEx(IntPtr hKey, string lpValueName, int lpReserved, ref uint lpType, System.Text.StringBuilder lpData, ref uint lpcbData);
 
         [DllImport("Kernel32.dll", CharSet = CharSet.Unicode)]
         static extern uint QueryDosDevice([In] string lpDeviceName, [Out] StringBuilder lpTargetPath, [In] int ucchMax);
@@ -94,7 +96,7 @@ namespace SessionRecording.Utils
         /// </summary>
         public static object GetHklmValueX64(string keyName, string valueName)
         {
-            int hKey = 0;
+            IntPtr hKey = IntPtr.Zero;
             uint lpType = 0;
             uint len = 1024; // path must be less than 512 bytes
             string val = null;
@@ -120,7 +122,7 @@ namespace SessionRecording.Utils
             }
             finally
             {
-                if (hKey != 0)
+                if (hKey != IntPtr.Zero)
                 {
                     RegCloseKey(hKey);
                 }
@@ -155,11 +157,11 @@ namespace SessionRecording.Utils
             try
             {
                 TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(new TC(), string.Format("SetHklmKeySecurity..."));
-                Microsoft.Win32.RegistryKey baseKey = RegistryExtensions.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryExtensions.RegistryHiveType.X64);
-                Microsoft.Win32.RegistryKey base32Key = RegistryExtensions.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryExtensions.RegistryHiveType.X86);
+                using Microsoft.Win32.RegistryKey baseKey = RegistryExtensions.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryExtensions.RegistryHiveType.X64);
+                using Microsoft.Win32.RegistryKey base32Key = RegistryExtensions.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryExtensions.RegistryHiveType.X86);
 
                 string fullkeyName = GetFullKeyName(HklmBaseKey, string.Empty);
-                Microsoft.Win32.RegistryKey key = baseKey.OpenSubKey(fullkeyName, true);
+                using Microsoft.Win32.RegistryKey key = baseKey.OpenSubKey(fullkeyName, true);
                 if (key != null)
                 {
                     TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(new TC(), string.Format("key != null and SetRegistryKeySecurity."));
@@ -168,11 +170,11 @@ namespace SessionRecording.Utils
 
                 // The key is reopened through the second view because each view can resolve to a
                 // different physical key.
-                key = base32Key.OpenSubKey(fullkeyName, true);
-                if (key != null)
+                using Microsoft.Win32.RegistryKey key32 = base32Key.OpenSubKey(fullkeyName, true);
+                if (key32 != null)
                 {
                     TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(new TC(), string.Format("32key != null and SetRegistryKeySecurity."));
-                    SetRegistryKeySecurity(key);
+                    SetRegistryKeySecurity(key32);
                 }
 
                 TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(new TC(), string.Format("SetHklmKeySecurity end."));
@@ -235,9 +237,7 @@ namespace SessionRecording.Utils
 
 
         /// <summary>
-        /// This shares m_ReadonlyHklmRegKeys with GetHklmValue. If GetHklmValue cached a sub-key
-        /// first, this method reads from that handle rather than the 64-bit view, and the reverse
-        /// also holds.
+        /// Caches its handles apart from GetHklmValue's, so each reads the view it opened.
         /// </summary>
         public static object GetHklmValueX64Key(string keyName, string valueName)
         {
@@ -246,12 +246,12 @@ namespace SessionRecording.Utils
             string fullkeyNameWOW = string.Empty;
             lock (typeof(RegistryHelper))
             {
-                if (m_ReadonlyHklmRegKeys == null)
+                if (m_ReadonlyHklmX64RegKeys == null)
                 {
-                    m_ReadonlyHklmRegKeys = new Dictionary<string, Microsoft.Win32.RegistryKey>();
+                    m_ReadonlyHklmX64RegKeys = new Dictionary<string, Microsoft.Win32.RegistryKey>();
                 }
 
-                if (!m_ReadonlyHklmRegKeys.TryGetValue(keyName, out key))
+                if (!m_ReadonlyHklmX64RegKeys.TryGetValue(keyName, out key))
                 {
                     // Disposing the base key does not close the sub-key opened from it, so the
                     // cached handle stays usable.
@@ -262,7 +262,7 @@ namespace SessionRecording.Utils
                         if (key != null)
                         {
                             // add to the cache for speedy access later
-                            m_ReadonlyHklmRegKeys.Add(keyName, key);
+                            m_ReadonlyHklmX64RegKeys.Add(keyName, key);
                         }
                     }
                 }
@@ -347,7 +347,7 @@ namespace SessionRecording.Utils
         /// </param>
         public static void SetHklmValue(string BaseKey, string keyName, string valueName, object newValue)
         {
-            // Nothing is cached here, so every call opens a new writable handle.
+            // Nothing is cached here, so every call opens a new writable handle and closes it.
             Microsoft.Win32.RegistryKey key = null;
             string fullkeyName = string.Empty;
             string fullkeyNameWOW = string.Empty;
@@ -356,20 +356,24 @@ namespace SessionRecording.Utils
                 fullkeyName = GetFullKeyName(BaseKey, keyName);
                 key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(fullkeyName, true);
 
-                if (key == null)
+                // The Wow6432Node branch stands in only for the agent's own base key.
+                if (key == null && string.Equals(BaseKey, HklmBaseKey, StringComparison.OrdinalIgnoreCase))
                 {
                     fullkeyNameWOW = GetFullKeyName(HklmBaseKeyWOW, keyName);
                     key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(fullkeyNameWOW, true);
                 }
             }
 
-            if (newValue != null)
+            using (key)
             {
-                key?.SetValue(valueName, newValue);
-            }
-            else
-            {
-                key?.DeleteValue(valueName, false);
+                if (newValue != null)
+                {
+                    key?.SetValue(valueName, newValue);
+                }
+                else
+                {
+                    key?.DeleteValue(valueName, false);
+                }
             }
         }
 
@@ -481,7 +485,7 @@ namespace SessionRecording.Utils
         {
             // The path is relative to the HKLM root, not to the base key. There is no caching and
             // no Wow6432Node fallback.
-            Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(fullKeyName);
+            using Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(fullKeyName);
             return key?.GetValue(valueName);
         }
 
