@@ -56,9 +56,9 @@ namespace SessionRecording
     {
         private HttpClient m_sender;
 
-        private C2S_StoreReachabilityMode m_dtStorebilityMode;
+        private C2S_StoreReachabilityMode m_dtReachabilityMode;
 
-        System.Timers.Timer m_QerySTAtimer;
+        System.Timers.Timer m_QuerySTAtimer;
 
         public System.Uri ServerUrl { get; set; }
 
@@ -90,7 +90,7 @@ namespace SessionRecording
             TransferMethod = 0;
             ServerUrl = serverUrl;
             AuthHeaderValue = secondAuthInfo;
-            m_dtStorebilityMode = NetworkType;
+            m_dtReachabilityMode = NetworkType;
 
             CookieContainer cookies = new CookieContainer();
 
@@ -123,7 +123,7 @@ namespace SessionRecording
             request.Headers.Add("Authorization", AuthHeaderValue);
 
             // The extra header is sent only when the store is reached from outside the network.
-            if (m_dtStorebilityMode == C2S_StoreReachabilityMode.External)
+            if (m_dtReachabilityMode == C2S_StoreReachabilityMode.External)
             {
                 request.Headers.Add("X-Citrix-SR", "1");
             }
@@ -170,10 +170,10 @@ namespace SessionRecording
         /// </summary>
         private void parseSTATicket(byte[] bytes)
         {
-            var ststoString = Encoding.UTF8.GetString(bytes);
+            var staTicketsJson = Encoding.UTF8.GetString(bytes);
 
             // The reply buffer may carry trailing zero bytes after the JSON.
-            if (JsonConvert.DeserializeObject<staTickets?>(ststoString) is not staTickets staTicket)
+            if (JsonConvert.DeserializeObject<staTickets?>(staTicketsJson) is not staTickets staTicket)
             {
                 Trace.TraceInformation("parseSTATicket got no tickets, keeping the current ones");
                 return;
@@ -202,7 +202,7 @@ namespace SessionRecording
 
             webSocketMsg.CtlCmdDatas.QuerySta.SrserverSTATimeStamp = srStaTimeStamp;
 
-            if (m_dtStorebilityMode == C2S_StoreReachabilityMode.Internal)
+            if (m_dtReachabilityMode == C2S_StoreReachabilityMode.Internal)
             {
                 // Internal mode asks only for the recording server ticket, since no gateway hop is
                 // used.
@@ -359,9 +359,9 @@ namespace SessionRecording
             byteToSend = webSocketMsg.ToByteArray();
 
             // Round-trip parse, used only for the trace line that follows.
-            WsMSGWrapper aa = WsMSGWrapper.Parser.ParseFrom(byteToSend);
+            WsMSGWrapper parsedMsg = WsMSGWrapper.Parser.ParseFrom(byteToSend);
 
-            Trace.TraceInformation($"SendDataByWS deserialize data WsMsgLen:{aa.WsMsgLen} MsType:{aa.MsType} WsMSGDataBufs size:{aa.WsMSGDataBufs.MetaDatas.Count()}");
+            Trace.TraceInformation($"SendDataByWS deserialize data WsMsgLen:{parsedMsg.WsMsgLen} MsType:{parsedMsg.MsType} WsMSGDataBufs size:{parsedMsg.WsMSGDataBufs.MetaDatas.Count()}");
 
             try
             {
@@ -375,7 +375,7 @@ namespace SessionRecording
             {
                 Trace.TraceInformation("SendDataByWS e:{0}", e.ToString());
                 m_senderWS2?.Dispose();
-                m_QerySTAtimer?.Stop();
+                m_QuerySTAtimer?.Stop();
                 transferResult.ResultCode = -1;
                 // A socket error rebuilds the connection with the last stored tickets. -4 is
                 // returned only if that rebuild fails, and -1 otherwise, even when reconnect
@@ -389,7 +389,7 @@ namespace SessionRecording
             {
                 Trace.TraceInformation("SendDataByWS Exception e:{0}", e.ToString());
                 m_senderWS2?.Dispose();
-                m_QerySTAtimer?.Stop();
+                m_QuerySTAtimer?.Stop();
                 transferResult.ResultCode = -4;
             }
 
@@ -419,7 +419,7 @@ namespace SessionRecording
         public int InitWs2(System.Uri wsServerUrl, string ngsHost, int ngsPort, Yove.Proxy.ProxyType sockType, string ngsSta,
             string srSta, string srStaTimeStamp, int staTicketstLifetime)
         {
-            Trace.TraceInformation($"InitWs2 srStaTimeStamp:{srStaTimeStamp} m_dtStorebilityMode:{m_dtStorebilityMode}");
+            Trace.TraceInformation($"InitWs2 srStaTimeStamp:{srStaTimeStamp} m_dtReachabilityMode:{m_dtReachabilityMode}");
             try
             {
                 // Replaces any earlier client. The caller is responsible for disposing the old one
@@ -428,7 +428,7 @@ namespace SessionRecording
                 var connectOptions = new Citrix.Networking.WebSocket.Core.ConnectOptions();
 
 
-                if (m_dtStorebilityMode == C2S_StoreReachabilityMode.External)
+                if (m_dtReachabilityMode == C2S_StoreReachabilityMode.External)
                 {
                     Uri proxyUri = new Uri("socks5s://" + ngsHost + ":" + ngsPort.ToString());
                     string proxyArgs = "StaTicket=" + ngsSta;
@@ -526,18 +526,18 @@ namespace SessionRecording
                     // Fetches fresh tickets right away, then restarts any earlier timer. Each tick
                     // queries with the newest timestamp.
                     WsQuerySTA2(srStaTimeStamp);
-                    if (m_QerySTAtimer != null)
+                    if (m_QuerySTAtimer != null)
                     {
-                        m_QerySTAtimer.Stop();
-                        m_QerySTAtimer = null;
+                        m_QuerySTAtimer.Stop();
+                        m_QuerySTAtimer = null;
                     }
                     //period = (staTicketstLifetime + 1) / 2
                     int timeInterval = (staTicketstLifetime + 1) / 2;
 
                     /*simple query connection */
-                    m_QerySTAtimer = new System.Timers.Timer(timeInterval * 1000);
-                    m_QerySTAtimer.AutoReset = true;
-                    m_QerySTAtimer.Elapsed += (sender, e) =>
+                    m_QuerySTAtimer = new System.Timers.Timer(timeInterval * 1000);
+                    m_QuerySTAtimer.AutoReset = true;
+                    m_QuerySTAtimer.Elapsed += (sender, e) =>
                     {
                         if (m_IsSndDataBeforeTimerTrigger)
                         {
@@ -545,7 +545,7 @@ namespace SessionRecording
                             WsQuerySTA2(SrStaTimeStamp);
                         }
                     };
-                    m_QerySTAtimer.Start();
+                    m_QuerySTAtimer.Start();
                 }
                 
             }
@@ -576,12 +576,12 @@ namespace SessionRecording
             TransferMethod = 1;
             if (storeType == C2S_StoreType.StoreTypeAll)
             {
-                m_dtStorebilityMode = NetworkType;
+                m_dtReachabilityMode = NetworkType;
             }
             else
             {
                 var is_internal_addr = UriHelper.IsInternalAddress(wsServerUri);
-                m_dtStorebilityMode = is_internal_addr ? C2S_StoreReachabilityMode.Internal : C2S_StoreReachabilityMode.External;
+                m_dtReachabilityMode = is_internal_addr ? C2S_StoreReachabilityMode.Internal : C2S_StoreReachabilityMode.External;
             }
             
             WSServerUrl = wsServerUri;
@@ -629,10 +629,10 @@ namespace SessionRecording
                 m_senderWS2.Dispose();
             }
 
-            if (m_QerySTAtimer != null)
+            if (m_QuerySTAtimer != null)
             {
-                m_QerySTAtimer.Stop();
-                m_QerySTAtimer.Dispose();
+                m_QuerySTAtimer.Stop();
+                m_QuerySTAtimer.Dispose();
             }
             WSInitStatus = false;
         }
