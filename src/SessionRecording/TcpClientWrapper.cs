@@ -280,13 +280,13 @@ namespace SessionRecording
 
                             // File header layout: 6-byte marker, major and minor version, two
                             // attribute flags and a 1-byte empty capability list, 11 bytes in all.
-                            List<byte> tXTISFile = new List<byte>(16);
-                            tXTISFile.AddRange(LogFileConstants.FileStartMarker);
-                            tXTISFile.Add(LogFileConstants.FileMajorVersion);
-                            tXTISFile.Add(LogFileConstants.FileMinorVersion);
-                            tXTISFile.Add(LogFileConstants.AttributeFlag1);
-                            tXTISFile.Add(LogFileConstants.AttributeFlag2);
-                            tXTISFile.AddRange(LogFileConstants.EmptyCapabilityList);
+                            List<byte> fileHeader = new List<byte>(16);
+                            fileHeader.AddRange(LogFileConstants.FileStartMarker);
+                            fileHeader.Add(LogFileConstants.FileMajorVersion);
+                            fileHeader.Add(LogFileConstants.FileMinorVersion);
+                            fileHeader.Add(LogFileConstants.AttributeFlag1);
+                            fileHeader.Add(LogFileConstants.AttributeFlag2);
+                            fileHeader.AddRange(LogFileConstants.EmptyCapabilityList);
 
                             MetaDataWrapper fileHeadMetaData = new MetaDataWrapper
                             {
@@ -295,8 +295,8 @@ namespace SessionRecording
                                 CurTimeInMS = 0,
                                 MetadataOffset = 0,
                                 MetadataVer = 0,
-                                MetadataBufs = ByteString.CopyFrom(tXTISFile.ToArray()),
-                                MsgLen = tXTISFile.Count
+                                MetadataBufs = ByteString.CopyFrom(fileHeader.ToArray()),
+                                MsgLen = fileHeader.Count
                             };
 
                             m_captureStartTime = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(); // Reset capture start time for the new file
