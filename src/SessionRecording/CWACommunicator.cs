@@ -194,11 +194,11 @@ namespace SessionRecording
                 lock (SRAgentService.StoreHolder._storeLock)
                 {
                     bool notFound = true;
-                    CitrixStore? StoreAddResult = SRAgentService.StoreHolder.TryGetStore(assemble.StoreUrl);
+                    CitrixStore? existingStore = SRAgentService.StoreHolder.TryGetStore(assemble.StoreUrl);
 
-                    if (StoreAddResult != null)
+                    if (existingStore != null)
                     {
-                        CurrentStore = StoreAddResult;
+                        CurrentStore = existingStore;
                         // notFound tells TryAddStore whether this store is new or already held in
                         // the list.
                         notFound = false;
