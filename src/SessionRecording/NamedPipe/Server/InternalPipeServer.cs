@@ -35,7 +35,7 @@ namespace SessionRecording.NamedPipe.Server
             {
                // With 0 passed as the in and out buffer sizes, the system picks the pipe buffer
                // sizes.
-               int numberOfServerInstances = 0;
+               int pipeBufferSize = 0;
                clientInfo = new ClientInfo();
 
                var pipeSecurity = new PipeSecurity();
@@ -53,7 +53,7 @@ namespace SessionRecording.NamedPipe.Server
 
                // The maxNumberOfServerInstances argument is not used; the maximum allowed instance
                // count is passed instead.
-               _pipeServer = NamedPipeServerStreamAcl.Create(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, numberOfServerInstances, numberOfServerInstances, pipeSecurity, HandleInheritability.None);
+               _pipeServer = NamedPipeServerStreamAcl.Create(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, pipeBufferSize, pipeBufferSize, pipeSecurity, HandleInheritability.None);
 
                // If creation throws, the error is traced and passed on to the caller.
                Id = Guid.NewGuid().ToString();
