@@ -36,7 +36,7 @@ namespace SessionRecording
         }
 
         [StructLayout(LayoutKind.Sequential)]
-        public struct MIB_TCPROW2
+        public struct MIB_TCPROW_OWNER_PID
         {
             public uint dwState;
             public uint dwLocalAddr;
@@ -187,14 +187,14 @@ namespace SessionRecording
                 {
                     // The table is a 4-byte entry count followed by rows of six uints, 24 bytes
                     // each, which this struct mirrors in order.
-                    int structSize = Marshal.SizeOf(typeof(MIB_TCPROW2));
+                    int structSize = Marshal.SizeOf(typeof(MIB_TCPROW_OWNER_PID));
                     int numEntries = Marshal.ReadInt32(pTcpTable);
 
                     IntPtr tableRow = IntPtr.Add(pTcpTable, 4);
 
                     for (int i = 0; i < numEntries; i++)
                     {
-                        MIB_TCPROW2 tcpRow = Marshal.PtrToStructure<MIB_TCPROW2>(tableRow);
+                        MIB_TCPROW_OWNER_PID tcpRow = Marshal.PtrToStructure<MIB_TCPROW_OWNER_PID>(tableRow);
 
                         // dwLocalPort keeps the port in network byte order in its low 16 bits, so
                         // it is swapped before comparing. For example, port 5000 (0x1388) is
