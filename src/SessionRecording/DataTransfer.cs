@@ -116,8 +116,6 @@ namespace SessionRecording
 
             var bytesToSend = new ByteArrayContent(datas);
 
-            var baseAddress = $"{ServerUrl.Scheme}://{ServerUrl.Host}";
-
             var request = new HttpRequestMessage(HttpMethod.Post, ServerUrl.PathAndQuery);
             
             request.Headers.Add("Authorization", AuthHeaderValue);
@@ -431,7 +429,6 @@ namespace SessionRecording
                 if (m_dtReachabilityMode == C2S_StoreReachabilityMode.External)
                 {
                     Uri proxyUri = new Uri("socks5s://" + ngsHost + ":" + ngsPort.ToString());
-                    string proxyArgs = "StaTicket=" + ngsSta;
 
                     m_senderWS2 = new DatagramClient(new DatagramOptions
                     {

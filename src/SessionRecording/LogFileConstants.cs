@@ -5,8 +5,8 @@ namespace SessionRecording
     /// </summary>
     class LogFileConstants
     {
-        public const byte FileMajorVersion = (byte)1;
-        public const byte FileMinorVersion = (byte)8;
+        public const byte FileMajorVersion = 1;
+        public const byte FileMinorVersion = 8;
 
         public const byte AttributeFlag1 = 0;
         public const byte AttributeFlag2 = 0;
@@ -16,7 +16,7 @@ namespace SessionRecording
         /// </summary>
         public static byte[] FileStartMarker = { (byte)'C', (byte)'T', (byte)'X', (byte)'I', (byte)'C', (byte)'L' };
 
-        public static byte[] EmptyCapabilityList = { (byte)(0) };
+        public static byte[] EmptyCapabilityList = { 0 };
 
         public LogFileConstants()
         {

@@ -200,7 +200,7 @@ namespace SessionRecording
                 // Thread-safe removal from the shared dictionary
                 if (m_citrixStore != null)
                 {
-                    m_citrixStore.ClientsInStore.TryRemove(guid, out TcpClientWrapper removed);
+                    m_citrixStore.ClientsInStore.TryRemove(guid, out _);
                     // The data sender is shared by every client, so it is disposed only when the
                     // last client leaves the store.
                     if (m_citrixStore.ClientsInStore.IsEmpty)
@@ -226,7 +226,7 @@ namespace SessionRecording
                 {
                     // GetProcessById throws if the process has already exited; the session map
                     // entry is then found by its pid. Only this engine's own entry is removed.
-                    var proc = System.Diagnostics.Process.GetProcessById((int)m_clientPid);
+                    var proc = System.Diagnostics.Process.GetProcessById(m_clientPid);
                     if (proc != null)
                         m_citrixStore.SessionAndSRGEngineMapDic.TryRemove(new KeyValuePair<int, int>(proc.SessionId, m_clientPid));
                 }
@@ -239,7 +239,7 @@ namespace SessionRecording
                 }
                 // Runs even when the process lookup failed, so the PID-to-GUID entry is always
                 // cleared.
-                m_citrixStore.PidAndGuidMapDic.TryRemove(m_clientPid, out Guid removedGuid);
+                m_citrixStore.PidAndGuidMapDic.TryRemove(m_clientPid, out _);
 
 
                 TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation($"Client {guid} cleanup done.");

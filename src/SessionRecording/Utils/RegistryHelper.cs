@@ -243,7 +243,6 @@ namespace SessionRecording.Utils
         {
             Microsoft.Win32.RegistryKey key = null;
             string fullkeyName = string.Empty;
-            string fullkeyNameWOW = string.Empty;
             lock (typeof(RegistryHelper))
             {
                 if (m_ReadonlyHklmX64RegKeys == null)

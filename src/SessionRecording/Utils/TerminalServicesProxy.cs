@@ -137,26 +137,26 @@ namespace SessionRecording.Utils
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
         public struct WTSCLIENT
         {
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)CLIENTNAME_LENGTH + 1)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = CLIENTNAME_LENGTH + 1)]
             public string ClientName;
 
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)DOMAIN_LENGTH + 1)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = DOMAIN_LENGTH + 1)]
             public string Domain;
 
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)USERNAME_LENGTH + 1)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = USERNAME_LENGTH + 1)]
             public string UserName;
 
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)MAX_PATH + 1)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = MAX_PATH + 1)]
             public string WorkDirectory;
 
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)MAX_PATH + 1)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = MAX_PATH + 1)]
             public string InitialProgram;
 
             public byte EncryptionLevel;
 
             public uint ClientAddressFamily;
 
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = (int)CLIENTADDRESS_LENGTH + 1)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = CLIENTADDRESS_LENGTH + 1)]
             public ushort[] ClientAddress;
 
             public ushort HRes;
@@ -165,7 +165,7 @@ namespace SessionRecording.Utils
 
             public ushort ColorDepth;
 
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)MAX_PATH + 1)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = MAX_PATH + 1)]
             public string ClientDirectory;
 
             public uint ClientBuildNumber;
@@ -180,7 +180,7 @@ namespace SessionRecording.Utils
 
             public ushort OutBufLength;
 
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)MAX_PATH + 1)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = MAX_PATH + 1)]
             public string DeviceId;
         }
 
@@ -198,11 +198,11 @@ namespace SessionRecording.Utils
             public uint OutgoingFrames;
             public uint IncomingCompressedBytes;
             public uint OutgoingCompressedBytes;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)WINSTATIONNAME_LENGTH)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = WINSTATIONNAME_LENGTH)]
             public string WinStationName;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)DOMAIN_LENGTH)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = DOMAIN_LENGTH)]
             public string Domain;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)USERNAME_LENGTH + 1)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = USERNAME_LENGTH + 1)]
             public string UserName;
             [MarshalAs(UnmanagedType.I8)]
             public long ConnectTime;

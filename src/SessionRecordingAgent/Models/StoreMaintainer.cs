@@ -85,7 +85,7 @@ namespace SessionRecordingAgent.Models
                 {
                     try
                     {
-                        if (StoresDic.TryRemove(store.StoreUrl, out var removedStore))
+                        if (StoresDic.TryRemove(store.StoreUrl, out _))
                         {
                             // store 发送 end meta
                             _store.Dispose();
@@ -148,7 +148,7 @@ namespace SessionRecordingAgent.Models
         public void TryRmOneClientPidMap(int clientPid)
         {
             // Does nothing when the pid is absent.
-            ClientPidtoStoreDic.TryRemove(clientPid, out var store);
+            ClientPidtoStoreDic.TryRemove(clientPid, out _);
         }
 
 

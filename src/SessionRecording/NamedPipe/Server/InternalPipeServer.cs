@@ -145,7 +145,7 @@ namespace SessionRecording.NamedPipe.Server
         {
             using (var readyEvent = new ManualResetEvent(false))
             {
-                var readMessageTask = Task.Run(() =>
+                _ = Task.Run(() =>
                 {
                     return ReadMessageAsync(readyEvent);
                 });
