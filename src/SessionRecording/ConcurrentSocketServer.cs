@@ -166,7 +166,7 @@ namespace SessionRecording
             int bufferSize = 0;
             IntPtr pTcpTable = IntPtr.Zero;
             // Get the size of the required buffer
-            int result = GetExtendedTcpTable(IntPtr.Zero, ref bufferSize, true, 2, TCP_TABLE_CLASS.TCP_TABLE_OWNER_PID_ALL, 0);
+            int result = GetExtendedTcpTable(IntPtr.Zero, ref bufferSize, true, (int)AddressFamily.InterNetwork, TCP_TABLE_CLASS.TCP_TABLE_OWNER_PID_ALL, 0);
 
             // The sizing call with a null buffer is expected to report 122 and fill bufferSize.
             // Any other nonzero code means the table cannot be read.
@@ -181,7 +181,7 @@ namespace SessionRecording
                 pTcpTable = Marshal.AllocHGlobal(bufferSize);
 
                 // Get the TCP table
-                result = GetExtendedTcpTable(pTcpTable, ref bufferSize, true, 2, TCP_TABLE_CLASS.TCP_TABLE_OWNER_PID_ALL, 0);
+                result = GetExtendedTcpTable(pTcpTable, ref bufferSize, true, (int)AddressFamily.InterNetwork, TCP_TABLE_CLASS.TCP_TABLE_OWNER_PID_ALL, 0);
 
                 if (result == 0) // result 0 is NO_ERROR
                 {

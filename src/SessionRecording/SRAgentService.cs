@@ -63,7 +63,7 @@ namespace SessionRecording
         public static StoreMaintainer StoreHolder { get; set; } = new StoreMaintainer();
 
         // local socket server to handle connection from Graphics capturer
-        public static ConcurrentSocketServer LocalSocketServer = new ConcurrentSocketServer(System.Net.IPAddress.Parse("127.0.0.1"), Utils.RegistryConfiguration.EpAgent.SRGraphicsPort);
+        public static ConcurrentSocketServer LocalSocketServer = new ConcurrentSocketServer(System.Net.IPAddress.Loopback, Utils.RegistryConfiguration.EpAgent.SRGraphicsPort);
         // Store CWA pipe server to handle connect, disconnect and communicate
         private PipeServer _cwaPipeServer = null!;
 
