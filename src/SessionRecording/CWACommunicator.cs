@@ -292,15 +292,15 @@ namespace SessionRecording
                 }
 
                 // send S2C_ReadyForExit
-                S2C_ServerMessage<S2C_ReadyForExitMessagePayload> assemble2 = new S2C_ServerMessage<S2C_ReadyForExitMessagePayload>(S2C_Messages.S2C_ReadyForExit);
+                S2C_ServerMessage<S2C_ReadyForExitMessagePayload> exitReply = new S2C_ServerMessage<S2C_ReadyForExitMessagePayload>(S2C_Messages.S2C_ReadyForExit);
                 // Echoes the correlation id and store URL so the client can match the reply to its
                 // request.
-                assemble2.correlationId = assemble.correlationId;
-                assemble2.StoreUrl = assemble.StoreUrl;
+                exitReply.correlationId = assemble.correlationId;
+                exitReply.StoreUrl = assemble.StoreUrl;
                 S2C_ReadyForExitMessagePayload Detail = new S2C_ReadyForExitMessagePayload();
                 Detail.Detail = "Everything is done.";
-                assemble2.payload = Detail;
-                _pipeServer.SendMessage(JsonConvert.SerializeObject(assemble2), clientId);
+                exitReply.payload = Detail;
+                _pipeServer.SendMessage(JsonConvert.SerializeObject(exitReply), clientId);
             }
             catch (Exception ex)
             {
